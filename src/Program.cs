@@ -38,7 +38,7 @@ namespace AILink1
             FileStream fs = new FileStream(filename + ".out", FileMode.Create, FileAccess.Write);
             if (fs != null)
             {
-                byte[] data = System.Text.Encoding.Default.GetBytes(msg.ToString());
+                byte[] data = System.Text.Encoding.Default.GetBytes(msg);
                 fs.Write(data, 0, data.Length);
                 fs.Close();
             }
@@ -71,7 +71,7 @@ namespace AILink1
                 return -1;
             }
             // get assembly document object
-            m_AssemblyDocument = (m_InventorApplication.ActiveDocument) as Inventor.AssemblyDocument;
+            m_AssemblyDocument = m_InventorApplication.ActiveDocument as Inventor.AssemblyDocument;
             if (m_AssemblyDocument == null)
             {
                 outmsg(":-2:0");
@@ -106,7 +106,7 @@ namespace AILink1
                 invCompOcc2 = (Inventor.ComponentOccurrence)m_CompOccurrenceArray[i];
                 if (isuserstop() == true)
                     break;
-                outmsg(invCompOcc2.Name + ":0:" + ((double)i / (double)n).ToString("0.000000", System.Globalization.CultureInfo.InvariantCulture));
+                outmsg(invCompOcc2.Name + ":0:" + ((double)i / n).ToString("0.000000", System.Globalization.CultureInfo.InvariantCulture));
 
                 if (i > 0)
                 {
@@ -119,14 +119,14 @@ namespace AILink1
                 invCompOcc = (Inventor.ComponentOccurrence)m_CompOccurrenceArray[i];
                 invCompOcc.Visible = true;
 
-                outmsg(invCompOcc2.Name + ":0.33:" + ((double)i / (double)n).ToString("0.000000", System.Globalization.CultureInfo.InvariantCulture));
+                outmsg(invCompOcc2.Name + ":0.33:" + ((double)i / n).ToString("0.000000", System.Globalization.CultureInfo.InvariantCulture));
 
                 string result = filename + (i + 1).ToString() + ".stl";
 
                 try {
                     m_AssemblyDocument.SaveAs(result, true);
 
-                    outmsg(invCompOcc2.Name + ":0.66:" + ((double)i / (double)n).ToString("0.000000", System.Globalization.CultureInfo.InvariantCulture));
+                    outmsg(invCompOcc2.Name + ":0.66:" + ((double)i / n).ToString("0.000000", System.Globalization.CultureInfo.InvariantCulture));
 
                     Inventor.RenderStyle style = invCompOcc2.GetRenderStyle(ref styleSourceType);
 
@@ -159,7 +159,7 @@ namespace AILink1
                 catch (Exception)
                 {
                 }
-                outmsg(invCompOcc2.Name + ":1:" + ((double)i / (double)n).ToString("0.000000", System.Globalization.CultureInfo.InvariantCulture));
+                outmsg(invCompOcc2.Name + ":1:" + ((double)i / n).ToString("0.000000", System.Globalization.CultureInfo.InvariantCulture));
             }
 
             for (i = 0; i < n; ++i)
