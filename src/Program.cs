@@ -27,8 +27,7 @@ namespace AILink1
                     m_CompOccurrenceArray.Add(CompOccurrences[1 + i]);
 
                 ComponentOccurrences comps = CompOccurrences[1 + i].SubOccurrences as ComponentOccurrences;
-                int j = comps.Count;
-                if (j > 0)
+                if (comps.Count > 0)
                     addcomp(comps);
             }
         }
@@ -115,9 +114,7 @@ namespace AILink1
                     invCompOcc1.Visible = false;
                 }
 
-                Inventor.ComponentOccurrence invCompOcc;
-                invCompOcc = (Inventor.ComponentOccurrence)m_CompOccurrenceArray[i];
-                invCompOcc.Visible = true;
+                invCompOcc2.Visible = true;
 
                 outmsg(invCompOcc2.Name + ":0.33:" + ((double)i / n).ToString("0.000000", System.Globalization.CultureInfo.InvariantCulture));
 
