@@ -133,7 +133,7 @@ namespace AILink1
                     style.GetAmbientColor(out a0, out a1, out a2);
                     style.GetSpecularColor(out s0, out s1, out s2);
 
-                    double oppa = style.Opacity;
+                    double opacity = style.Opacity;
                     double refl = style.Reflectivity;
 
                     FileStream fs = new FileStream(filename + (i + 1).ToString() + ".inf", FileMode.Create, FileAccess.Write);
@@ -143,7 +143,7 @@ namespace AILink1
                     sb.Append("#DCOLOR=" + d0 + " " + d1 + " " + d2 + "\r\n");
                     sb.Append("#ECOLOR=" + e0 + " " + e1 + " " + e2 + "\r\n");
                     sb.Append("#SCOLOR=" + s0 + " " + s1 + " " + s2 + "\r\n");
-                    sb.Append("#OPACITY=" + oppa.ToString("0.000000", System.Globalization.CultureInfo.InvariantCulture) + "\r\n");
+                    sb.Append("#OPACITY=" + opacity.ToString("0.000000", System.Globalization.CultureInfo.InvariantCulture) + "\r\n");
                     sb.Append("#REFLECT=" + refl.ToString("0.000000", System.Globalization.CultureInfo.InvariantCulture) + "\r\n");
 
                     if (fs != null)
